@@ -44,6 +44,12 @@ namespace PrivoTia.Tests
         }
 
         [Fact]
+        public void ToTagURIIsTheRawTagUri()
+        {
+            Assert.Equal("urn:epc:raw:96.x300833B2DDD9014000000001", UgiEpc.FromString("300833b2ddd9014000000001").ToTagURI());
+        }
+
+        [Fact]
         public void OddLengthOrNonHexStringThrows()
         {
             Assert.ThrowsAny<ArgumentException>(() => UgiEpc.FromString("ABC"));
