@@ -394,7 +394,7 @@ namespace PrivoTia
                         byte[] decompressedBytes;
                         if (mode == 1)
                         {
-                            decompressedBytes = Util.CopyStreamToByteArray(fileStream);
+                            decompressedBytes = System.Text.Encoding.UTF8.GetBytes(fileReader.ReadToEnd());
                         }
                         else if (mode == 2)
                         {

@@ -132,6 +132,14 @@ namespace PrivoTia.Tests
         }
 
         [Fact]
+        public void CorrectMode1FileReachesTheReader()
+        {
+            Ugi ugi = Start();
+            WriteUpdate(ugi, "DrataNex.e1.f1." + IMAGE.Length + "." + Md5(IMAGE), IMAGE);
+            Assert.Equal(Ugi.FirmwareUpdateReturnValues.IncompatibleVersion, Update(ugi));
+        }
+
+        [Fact]
         public void FirmwareFileFaultsGiveBadFile()
         {
             Ugi ugi = Start();
