@@ -19,7 +19,8 @@ namespace PrivoTia
         // can access from anywhere
         static UgiServer singleton;
         /// <summary>
-        /// Lazily creates the shared instance with the default service URL and OneLine logging.
+        /// Lazily creates the shared instance with the service URL of UGI_SERVER_URL, else the
+        /// default one, and OneLine logging.
         /// There is no locking, so two threads making the first call at once can each build an
         /// instance.
         /// </summary>
@@ -28,7 +29,7 @@ namespace PrivoTia
             if (singleton == null)
             {
                 singleton = new UgiServer();
-                singleton.ServerUrlBase = "https://api.rfid-service.example";
+                singleton.ServerUrlBase = System.Environment.GetEnvironmentVariable("UGI_SERVER_URL") ?? "https://api.rfid-service.example";
                 singleton.DebugLevel = UgiServer.DebugLevels.OneLine;
             }
             return singleton;
