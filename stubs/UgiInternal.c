@@ -668,15 +668,19 @@ static void *firmwareUpdateThread(void *arg)
 {
     time_t start = time(NULL);
     int32_t done = 0;
+    int loaderLoaded = 0;
     (void)arg;
-    while (done < update.length) {
-        done = done + 512 < update.length ? done + 512 : update.length;
-        sleepMs(1);
-        if (update.progress(done, update.length, 1)) {
+    sleepMs(500);   /* the reader takes the loader first; until then the update can be cancelled */
+    for (;;) {
+        if (update.progress(done, update.length, loaderLoaded)) {
             firmwareUpdateInProgress = 0;
             update.completed(106, (int32_t)(time(NULL) - start));
             return NULL;
         }
+        if (done >= update.length) break;
+        loaderLoaded = 1;
+        done = done + 512 < update.length ? done + 512 : update.length;
+        sleepMs(1);
     }
     memcpy(firmware, update.version, sizeof firmware);
     firmwareUpdateInProgress = 0;
