@@ -50,6 +50,19 @@ namespace PrivoTia.Tests
         }
 
         [Fact]
+        public void UnsettingTheRegionFlagMeansTheUserMustSetIt()
+        {
+            Ugi.CreateSingleton();
+            Ugi ugi = Ugi.Singleton();
+
+            Assert.True(ugi.UserCanSetRegion);
+            UgiInternal._CommandProvisionSetUserHasSetRegion(true);
+            Assert.False(ugi.UserMustSetRegion);
+            Assert.True(ugi.Debug_UnsetRegionConfiguredFlag());
+            Assert.True(ugi.UserMustSetRegion);
+        }
+
+        [Fact]
         public void EachInventoryTypeGivesItsOwnPreset()
         {
             UgiRfidConfiguration.InventoryTypes[] types = (UgiRfidConfiguration.InventoryTypes[])
