@@ -462,7 +462,7 @@ namespace PrivoTia
             HideWaiting();
             // The dialog can be closed by the user only when a cancel delegate is given. No button
             // is added, so closing the window runs cancelDelegate through the FormClosed fallback.
-            ShowDialog("Waiting...", message + "...", null, 0, null, null, null, null, null, cancelDelegate != null, false, waitingDialog);
+            ShowDialog("Waiting...", message + "...", null, 0, null, null, null, cancelDelegate, null, cancelDelegate != null, false, waitingDialog);
         }
 
         public static void ShowWaiting(String message)

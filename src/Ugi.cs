@@ -63,23 +63,23 @@ namespace PrivoTia
                 {
 
                     Monitor.Enter(automaticCheckCondition);
-                    while (automaticCheckLoading || automaticCheckNextLoad > new DateTime(0))
+                    while (automaticCheckLoading || automaticCheckNextLoad > DateTime.Now)
                     {
                         if (automaticCheckLoading)
                         {
                             // push out the next check in case it is very long
-                            automaticCheckNextLoad = new DateTime(new DateTime(0).Ticks + DELAY_AFTER_SUCCESSFUL_FIRMWARE_FILE_READ * TICKS_PER_SECOND);
+                            automaticCheckNextLoad = new DateTime(DateTime.Now.Ticks + DELAY_AFTER_SUCCESSFUL_FIRMWARE_FILE_READ * TICKS_PER_SECOND);
                         }
                         // if check in one day, or when something pokes it
-                        Monitor.Wait(automaticCheckCondition, automaticCheckNextLoad - new DateTime(0));
+                        Monitor.Wait(automaticCheckCondition, automaticCheckNextLoad - DateTime.Now);
                     }
-                    automaticCheckNextLoad = new DateTime(new DateTime(0).Ticks + DELAY_AFTER_SUCCESSFUL_FIRMWARE_FILE_READ * TICKS_PER_SECOND);
+                    automaticCheckNextLoad = new DateTime(DateTime.Now.Ticks + DELAY_AFTER_SUCCESSFUL_FIRMWARE_FILE_READ * TICKS_PER_SECOND);
                     Monitor.Exit(automaticCheckCondition);
 
                     if (IsConnected)
                     {
                         Monitor.Enter(automaticCheckCondition);
-                        automaticCheckLastLoad = new DateTime(0);
+                        automaticCheckLastLoad = DateTime.Now;
                         automaticCheckLoading = true;
                         Monitor.Exit(automaticCheckCondition);
 
@@ -95,7 +95,7 @@ namespace PrivoTia
                                 }
                                 else
                                 {
-                                    automaticCheckNextLoad = new DateTime(new DateTime(0).Ticks + DELAY_AFTER_ERROR_READING_FIRMWARE_FILE * TICKS_PER_SECOND);
+                                    automaticCheckNextLoad = new DateTime(DateTime.Now.Ticks + DELAY_AFTER_ERROR_READING_FIRMWARE_FILE * TICKS_PER_SECOND);
                                 }
                                 // notify that we are done
                                 automaticCheckLoading = false;
@@ -115,7 +115,7 @@ namespace PrivoTia
                 if (onlyIfSomeTimeHasPassed)
                 {
                     DateTime whenOkayToRetry = new DateTime(automaticCheckLastLoad.Ticks + DELAY_BEFORE_REREADING_FIRMWARE_FILE * TICKS_PER_SECOND);
-                    if (whenOkayToRetry > new DateTime(0))
+                    if (whenOkayToRetry > DateTime.Now)
                     {
                         return;
                     }
@@ -368,6 +368,7 @@ namespace PrivoTia
             {
                 // read the file, and make sure it decrypts and decompresses
                 String file = GetUpdateFile();
+                if (file == null) return FirmwareUpdateReturnValues.NoFile;
                 using (Stream fileStream = File.OpenRead(file))
                 {
                     using (StreamReader fileReader = new StreamReader(fileStream, System.Text.Encoding.UTF8))

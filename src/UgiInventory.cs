@@ -138,7 +138,7 @@ namespace PrivoTia
 		/** Indicate the number of inventory rounds executed after inventory has started, even if the inventory is currently paused. */
 		public int NumInventoryRounds
 		{
-			get { return UgiInternal._InventoryGetNumberOfInventoryCycles(inventoryToken); }
+			get { return inventoryToken == 0 ? numInventoryRoundsWhenReleased : UgiInternal._InventoryGetNumberOfInventoryCycles(inventoryToken); }
 		}
 
 		private Ugi ugi;

@@ -140,7 +140,7 @@ namespace PrivoTia.Tests
         }
 
         [Fact]
-        public void FirmwareFileFaultsGiveBadFile()
+        public void FaultyOrMissingFirmwareFileIsRefused()
         {
             Ugi ugi = Start();
             string size = "." + IMAGE.Length + ".";
@@ -158,6 +158,8 @@ namespace PrivoTia.Tests
                 WriteUpdate(ugi, preamble, HexLines(IMAGE));
                 Assert.Equal(Ugi.FirmwareUpdateReturnValues.BadFile, Update(ugi));
             }
+            File.Delete(ugi.UgiDirectory + "\\" + SAME_VERSION_NAME);
+            Assert.Equal(Ugi.FirmwareUpdateReturnValues.NoFile, Update(ugi));
             Assert.False(ugi.IsUpdateInProgress);
         }
     }
