@@ -48,11 +48,13 @@ enum { TAG_OK = 0, TAG_MEMORY_OVERRUN = 3, TAG_NOT_FOUND = 4, TAG_GENERAL_ERROR 
 #define MAX_HISTORY 64
 
 static pthread_mutex_t lock = PTHREAD_MUTEX_INITIALIZER;
+/* guards the tags' memory, which tag access changes while the inventory thread reports them */
+static pthread_mutex_t tagsLock = PTHREAD_MUTEX_INITIALIZER;
 
 static PrintfCallback printfCallback;
 static EnableDisableIdleTimeoutCallback idleTimeoutCallback;
 static ConnectionStateCallback connectionStateCallback;
-static int32_t connectionState = NOT_CONNECTED;
+static volatile int32_t connectionState = NOT_CONNECTED;
 static int32_t samplesPerSecond = 44100, openSamplesPerBit, openSampleRate;
 static int32_t debugFlags[7];
 
@@ -133,9 +135,10 @@ static void *openConnectionThread(void *arg)
 {
     int32_t info[6] = { openSamplesPerBit, openSampleRate, 0, 0, 0, 0 };
     (void)arg;
-    setConnectionState(CONNECTING);
     sleepMs(50);
-    setConnectionState(CONNECTED);
+    /* a close meanwhile leaves it closed */
+    if (!__sync_bool_compare_and_swap(&connectionState, CONNECTING, CONNECTED)) return NULL;
+    if (connectionStateCallback) connectionStateCallback(CONNECTED);
     if (configuredCallback) configuredCallback(1, info, 0);
     return NULL;
 }
@@ -147,6 +150,7 @@ void _CommandOpenConnection(int32_t resuming, int32_t samplesPerBit, int32_t sam
     openSamplesPerBit = samplesPerBit;
     openSampleRate = sampleRate;
     configuredCallback = configured;
+    setConnectionState(CONNECTING);
     startThread(openConnectionThread, NULL);
 }
 
@@ -339,23 +343,43 @@ static int inEpcList(const Tag *t)
     return 0;
 }
 
+/* the reader selects the tags of the EPC list, or those not in it when it is an ignore list */
+static int selected(const Tag *t)
+{
+    return inventory.numEpcs == 0 || inEpcList(t) != inventory.ignore;
+}
+
+/* reports tag i as found; a first read or, once seen, a subsequent find */
+static void reportTag(int i, int firstRead, int64_t firstReadTicks, int32_t totalReads, int32_t *history, int32_t historyLength)
+{
+    Tag t;
+    int64_t now = nowTicks();
+    pthread_mutex_lock(&tagsLock);
+    t = tags[i];
+    pthread_mutex_unlock(&tagsLock);
+    if (!selected(&t)) return;
+    inventory.tagChangedCallback(firstRead, firstRead, 1, t.epc, t.epcLength,
+        t.tid, bankSize((int32_t)inventory.config[15]), t.user, bankSize((int32_t)inventory.config[17]),
+        t.reserved, bankSize((int32_t)inventory.config[19]), firstReadTicks ? firstReadTicks : now, totalReads, now, -42.0, -44.0, 1,
+        history, historyLength, 0, NULL, NULL, NULL, NULL, NULL, NULL, inventory.token);
+}
+
 static void *inventoryThread(void *arg)
 {
     int64_t token = inventory.token;
     int32_t history[MAX_HISTORY] = { 1 };
     int32_t historyLength = bankSize((int32_t)inventory.config[27]);
+    int32_t totalReads[MAX_TAGS] = { 0 };
+    int64_t firstReadTicks[MAX_TAGS] = { 0 };
     int i, elapsed = 0, visible = 0;
     (void)arg;
     inventory.stateCallback(1, 0, token);
     for (i = 0; i < numTags && !inventory.stopRequested; i++) {
-        Tag *t = &tags[i];
-        int64_t now = nowTicks();
-        if (inventory.numEpcs > 0 && inEpcList(t) == inventory.ignore) continue;
+        if (!selected(&tags[i])) continue;
         visible++;
-        inventory.tagChangedCallback(1, 1, 1, t->epc, t->epcLength,
-            t->tid, bankSize((int32_t)inventory.config[15]), t->user, bankSize((int32_t)inventory.config[17]),
-            t->reserved, bankSize((int32_t)inventory.config[19]), now, 1, now, -42.0, -44.0, 1,
-            history, historyLength, 0, NULL, NULL, NULL, NULL, NULL, NULL, token);
+        totalReads[i] = 1;
+        firstReadTicks[i] = nowTicks();
+        reportTag(i, 1, firstReadTicks[i], 1, history, historyLength);
     }
     while (!inventory.stopRequested) {
         int interval = inventory.config[26] > 0 ? (int)inventory.config[26] : 100;
@@ -365,6 +389,8 @@ static void *inventoryThread(void *arg)
         if (elapsed >= interval) {
             elapsed = 0;
             inventory.rounds++;
+            for (i = 0; i < numTags && inventory.config[23] != 0 && !inventory.stopRequested; i++)
+                if (totalReads[i] > 0) reportTag(i, 0, firstReadTicks[i], ++totalReads[i], history, historyLength);
             if (inventory.config[26] > 0) inventory.historyCallback(visible, token);
         }
     }
@@ -487,7 +513,9 @@ static void *tagOpThread(void *arg)
     uint8_t *bank = NULL;
     Tag *t;
     pthread_mutex_lock(&lock);
+    pthread_mutex_lock(&tagsLock);
     t = op->kind == OP_POWER ? NULL : findTag(op->epc, op->epcLength);
+    if (t && inventory.running && !selected(t)) t = NULL;
     if (op->kind != OP_POWER && !t) result = TAG_NOT_FOUND;
     if (t && (op->kind == OP_WRITE || op->kind == OP_READ)) bank = bankOf(t, op->bank, &size);
     if (t && op->kind == OP_PROGRAM) {
@@ -506,6 +534,7 @@ static void *tagOpThread(void *arg)
         if (length < op->minBytes) result = TAG_MEMORY_OVERRUN;
         else memcpy(read, bank + op->offset, (size_t)length);
     }
+    pthread_mutex_unlock(&tagsLock);
     pthread_mutex_unlock(&lock);
 
     switch (op->kind) {
@@ -664,22 +693,26 @@ static struct {
     FirmwareUpdateCompletedCallback completed;
 } update;
 
+#define LOADER_SIZE (12 * 16384)
+
 static void *firmwareUpdateThread(void *arg)
 {
     time_t start = time(NULL);
-    int32_t done = 0;
-    int loaderLoaded = 0;
+    int32_t done;
     (void)arg;
-    sleepMs(500);   /* the reader takes the loader first; until then the update can be cancelled */
-    for (;;) {
-        if (update.progress(done, update.length, loaderLoaded)) {
+    /* about 3 s of making sure the loader is loaded, a call every 16k: until then the update can be cancelled */
+    for (done = 0; done < LOADER_SIZE; done += 16384) {
+        sleepMs(250);
+        if (update.progress(done, LOADER_SIZE, 0)) {
             firmwareUpdateInProgress = 0;
             update.completed(106, (int32_t)(time(NULL) - start));
             return NULL;
         }
+    }
+    /* once the loader is loaded the reader can't stop, so the answer is ignored */
+    for (done = 0;; done = done + 512 < update.length ? done + 512 : update.length) {
+        update.progress(done, update.length, 1);
         if (done >= update.length) break;
-        loaderLoaded = 1;
-        done = done + 512 < update.length ? done + 512 : update.length;
         sleepMs(1);
     }
     memcpy(firmware, update.version, sizeof firmware);
