@@ -360,7 +360,7 @@ static void reportTag(int i, int firstRead, int64_t firstReadTicks, int32_t tota
     if (!selected(&t)) return;
     inventory.tagChangedCallback(firstRead, firstRead, 1, t.epc, t.epcLength,
         t.tid, bankSize((int32_t)inventory.config[15]), t.user, bankSize((int32_t)inventory.config[17]),
-        t.reserved, bankSize((int32_t)inventory.config[19]), firstReadTicks ? firstReadTicks : now, totalReads, now, -42.0, -44.0, 1,
+        t.reserved, bankSize((int32_t)inventory.config[19]), firstReadTicks, totalReads, now, -42.0, -44.0, 1,
         history, historyLength, 0, NULL, NULL, NULL, NULL, NULL, NULL, inventory.token);
 }
 
