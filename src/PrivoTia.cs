@@ -25,6 +25,7 @@ namespace PrivoTia
             int [] _readHistory)
         {
             Tag = _tag;
+            Timestamp = DateTime.Now;
             TotalReads = _totalReads;
             MostRecentRead = _mostRecentRead;
             MostRecentRssiI = _mostRecentRssiI;
@@ -287,9 +288,12 @@ namespace PrivoTia
                 // Calculate height of text block
                 // Set the label's MaximumSize in the Windows.Forms GUI before measuring.
                 label.MaximumSize = new System.Drawing.Size(label.Width, 0);
-                System.Drawing.Graphics g = System.Drawing.Graphics.FromImage(new System.Drawing.Bitmap(1, 1));
-                System.Drawing.SizeF size = g.MeasureString(label.Text, label.Font, label.Width);
-                label.Height = (int)Math.Ceiling(size.Height);
+                using (System.Drawing.Bitmap bitmap = new System.Drawing.Bitmap(1, 1))
+                using (System.Drawing.Graphics g = System.Drawing.Graphics.FromImage(bitmap))
+                {
+                    System.Drawing.SizeF size = g.MeasureString(label.Text, label.Font, label.Width);
+                    label.Height = (int)Math.Ceiling(size.Height);
+                }
                 form.Controls.Add(label);
                 currentY += label.Height + DIALOG_BORDER_Y;
             }

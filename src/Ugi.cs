@@ -586,7 +586,9 @@ namespace PrivoTia
                     if (f1.CompatibilityValue == CompatibilityValues.Invalid ||
                         f1.CompatibilityValue == CompatibilityValues.Incompatible)
                     {
-                        return 1;
+                        // two incompatible ones compare equal, so the order stays consistent
+                        return (f2.CompatibilityValue == CompatibilityValues.Invalid ||
+                            f2.CompatibilityValue == CompatibilityValues.Incompatible) ? 0 : 1;
                     }
                     if (f2.CompatibilityValue == CompatibilityValues.Invalid ||
                         f2.CompatibilityValue == CompatibilityValues.Incompatible)

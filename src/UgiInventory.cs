@@ -332,14 +332,13 @@ namespace PrivoTia
 						tag.Update(tidBytes, userBytes, reservedBytes, isVisible, totalReads, mostRecentRead, mostRecentRssiI, mostRecentRssiQ, readHistory);
 					} else if (theDelegate.InventoryFilter(epc)) {
 						ignoredEpcs.Add(epc);
+						return;
 					} else {
 						tag = new UgiTag(epc, tidBytes, userBytes, reservedBytes, firstReadTime);
 						tag.Update(tidBytes, userBytes, reservedBytes, isVisible, totalReads, mostRecentRead, mostRecentRssiI, mostRecentRssiQ, readHistory);
 						tagsByEpc.Add(epc, tag);
 					}
 
-					// When the filter just rejected the tag, tag is null here and the delegate
-					// callbacks below receive null.
 					if (firstRead)
 						theDelegate.InventoryTagFound(tag, perReadData);
 
@@ -412,7 +411,7 @@ namespace PrivoTia
 					UgiEpc.FromBytes(oldEpcBytes);
 
 					UgiTag tag = TagByEpc(oldEpc);
-					if (result == TagAccessReturnValues.Ok) {
+					if (result == TagAccessReturnValues.Ok && tag != null) {
 						// On success the tag is re-keyed under the new EPC; on failure the map is
 						// left unchanged.
 						tagsByEpc.Remove(oldEpc);
@@ -423,10 +422,10 @@ namespace PrivoTia
 
 					completionDelegate(tag, result);
 				});
-				programTagCallbacks.Remove(cb);
+				lock (programTagCallbacks) programTagCallbacks.Remove(cb);
 			};
 
-			programTagCallbacks.Add(cb);
+			lock (programTagCallbacks) programTagCallbacks.Add(cb);
 			// Registered before the native call so the callback is already rooted if it fires at
 			// once.
 			UgiInternal._ProgramTag(oldEpc.Bytes, oldEpc.Bytes.Length, newEpc.Bytes, newEpc.Bytes.Length, password, cb, inventoryToken);
@@ -455,10 +454,10 @@ namespace PrivoTia
 
 					completionDelegate(tag, result);
 				});
-				writeTagCallbacks.Remove(cb);
+				lock (writeTagCallbacks) writeTagCallbacks.Remove(cb);
 			};
 
-			writeTagCallbacks.Add(cb);
+			lock (writeTagCallbacks) writeTagCallbacks.Add(cb);
 			// data must not be null, because its Length is read here.
 			UgiInternal._WriteTag(epc.Bytes, epc.Bytes.Length, (int)memoryBank, offset, data, data.Length, previousData, password, cb, inventoryToken);
 		}
@@ -502,9 +501,9 @@ namespace PrivoTia
 
 					completionDelegate(tag, result);
 				});
-				lockUnlockTagCallbacks.Remove(cb);
+				lock (lockUnlockTagCallbacks) lockUnlockTagCallbacks.Remove(cb);
 			};
-			lockUnlockTagCallbacks.Add(cb);
+			lock (lockUnlockTagCallbacks) lockUnlockTagCallbacks.Add(cb);
 
 			UgiInternal._LockUnlockTag(epc.Bytes, epc.Bytes.Length, maskAndAction, password, cb, inventoryToken);
 		}
@@ -522,14 +521,12 @@ namespace PrivoTia
 		{
 			UgiInternal.InventoryReadTagCallback cb = null;
 			cb = (epcPtr, epcLength, dataPtr, dataLength, resultInt) => {
-				// The read and custom-command callbacks look up the tag and unmarshal data on the
-				// native callback thread; only the completion delegate runs on the main thread.
+				// The read and custom-command callbacks unmarshal data on the native callback
+				// thread; the tag lookup and the completion delegate run on the main thread.
 				TagAccessReturnValues result = (TagAccessReturnValues)resultInt;
 
 				byte[] epcBytes = Util.UnMarshalByteArray(epcPtr, epcLength);
 				UgiEpc.FromBytes(epcBytes);
-
-				UgiTag tag = TagByEpc(epc);
 
 				byte[] data = null;
 
@@ -540,11 +537,12 @@ namespace PrivoTia
 				}
 
 				Util.RunInMainThread(() => {
+					UgiTag tag = TagByEpc(epc);
 					completionDelegate(tag, data, result);
 				});
-				readTagCallbacks.Remove(cb);
+				lock (readTagCallbacks) readTagCallbacks.Remove(cb);
 			};
-			readTagCallbacks.Add(cb);
+			lock (readTagCallbacks) readTagCallbacks.Add(cb);
 
 			UgiInternal._ReadTag(epc.Bytes, epc.Bytes.Length, (int)memoryBank, offset, minNumBytes, maxNumBytes, cb, inventoryToken);
 		}
@@ -567,8 +565,6 @@ namespace PrivoTia
 
 				byte[] epcBytes = Util.UnMarshalByteArray(epcPtr, epcLength);
 				UgiEpc.FromBytes(epcBytes);
-				
-				UgiTag tag = TagByEpc(epc);
 
 				byte[] response = null;
 
@@ -577,11 +573,12 @@ namespace PrivoTia
 				}
 
 				Util.RunInMainThread(() => {
+					UgiTag tag = TagByEpc(epc);
 					completionDelegate(tag, headerBit, response, result);
 				});
-				customCommandToTagCallbacks.Remove(cb);
+				lock (customCommandToTagCallbacks) customCommandToTagCallbacks.Remove(cb);
 			};
-			customCommandToTagCallbacks.Add(cb);
+			lock (customCommandToTagCallbacks) customCommandToTagCallbacks.Add(cb);
 
 			// The command array length is passed along with commandBits, so trailing bytes beyond
 			// commandBits are still sent in the buffer.
@@ -599,9 +596,9 @@ namespace PrivoTia
 					Boolean result = (TagAccessReturnValues)resultInt == TagAccessReturnValues.Ok;
 					completionDelegate(result);
 				});
-				changePowerCallbacks.Remove(cb);
+				lock (changePowerCallbacks) changePowerCallbacks.Remove(cb);
 			};
-			changePowerCallbacks.Add(cb);
+			lock (changePowerCallbacks) changePowerCallbacks.Add(cb);
 
 			UgiInternal._ChangePower(initialPowerLevel, minPowerLevel, maxPowerLevel, cb, inventoryToken);
 		}

@@ -163,10 +163,18 @@ namespace PrivoTia
             {
 #pragma warning disable CRR0001 // You are disposing a disposable object returned from an invocation
                 // The body has to be written before GetResponse; the stream is closed here so the
-                // request can be sent.
-                using (Stream stream = request.GetRequestStream())
+                // request can be sent. Opening it connects, so a transport failure shows here.
+                try
                 {
-                    stream.Write(requestData, 0, requestData.Length);
+                    using (Stream stream = request.GetRequestStream())
+                    {
+                        stream.Write(requestData, 0, requestData.Length);
+                    }
+                }
+                catch (WebException)
+                {
+                    responseCode = HttpStatusCode.RequestTimeout;
+                    return null;
                 }
 #pragma warning restore CRR0001 // You are disposing a disposable object returned from an invocation
             }
@@ -195,7 +203,11 @@ namespace PrivoTia
             if (responseCode != HttpStatusCode.OK)
             {
                 // Any status other than 200, including other 2xx codes, gives null and the body is
-                // never read.
+                // never read; the response is closed so that its connection goes back to the pool.
+                if (response != null)
+                {
+                    response.Close();
+                }
                 return null;
             }
 

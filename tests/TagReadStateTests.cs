@@ -19,7 +19,9 @@ namespace PrivoTia.Tests
         public void TagToStringHoldsTheEpcReadStateAndBanks()
         {
             UgiTag tag = new UgiTag(UgiEpc.FromString("3008"), new byte[] { 0x0A, 0x0B }, null, null, DateTime.Now);
+            DateTime before = DateTime.Now;
             tag.Update(new byte[] { 0x0A, 0x0B }, null, new byte[] { 1 }, true, 2, DateTime.Now, -40, -41, new[] { 1, 0 });
+            Assert.InRange(tag.ReadState.Timestamp, before, DateTime.Now);
 
             string s = tag.ToString();
             Assert.StartsWith("3008, FirstRead=", s);
