@@ -34,7 +34,7 @@ namespace PrivoTia
 
         public delegate void AutomaticCheckForFirmwareUpdateDelegate(UgiFirmwareUpdateInfo info, bool required);
 
-        private long automaticCheckInteralId;
+        private long automaticCheckInternalId;
         private List<UgiFirmwareUpdateInfo> automaticCheckInfos = null;
         private AutomaticCheckForFirmwareUpdateDelegate automaticCheckDelegate = null;
 
@@ -90,7 +90,7 @@ namespace PrivoTia
                                 if (infos != null && infos.Count > 0)
                                 {
                                     automaticCheckInfos = infos;
-                                    automaticCheckInteralId = ReaderInternalId;
+                                    automaticCheckInternalId = ReaderInternalId;
                                     DoFirmwareGrokkerCheck();
                                 }
                                 else
@@ -132,7 +132,7 @@ namespace PrivoTia
         {
             if (IsConnected)
             {
-                if (automaticCheckInfos != null && automaticCheckInteralId == ReaderInternalId)
+                if (automaticCheckInfos != null && automaticCheckInternalId == ReaderInternalId)
                 {
                     return DoFirmwareGrokkerCheck();
                 }
@@ -915,8 +915,8 @@ namespace PrivoTia
                     {
                         if (state == ConnectionStates.Connected || state == ConnectionStates.IncompatibleReader)
                         {
-                            int[] paramX = new int[6];
-                            UgiInternal._ByteProtocolGetConfigurationParams(paramX);
+                            int[] configurationParams = new int[6];
+                            UgiInternal._ByteProtocolGetConfigurationParams(configurationParams);
                             String lrConfigString;
                             if (UgiInternal._CommandGetEnforceRegionSetting())
                             {
@@ -926,18 +926,18 @@ namespace PrivoTia
                             {
                                 lrConfigString = ", region setting not enforced";
                             }
-                            String res = " at " + paramX[0] + " samples/bit, " + paramX[1] +
+                            String res = " at " + configurationParams[0] + " samples/bit, " + configurationParams[1] +
                                 " samples/second: " + ReaderDescription + lrConfigString;
                         }
                     }
                     if (state == ConnectionStates.Connected)
                     {
                         // just in case the user changed readers
-                        bool wasDifferent = ReaderInternalId != automaticCheckInteralId;
+                        bool wasDifferent = ReaderInternalId != automaticCheckInternalId;
                         if (wasDifferent)
                         {
                             automaticCheckInfos = null;
-                            automaticCheckInteralId = 0;
+                            automaticCheckInternalId = 0;
                         }
                         ForceFirmwareChannelReload(!wasDifferent);
                     }
@@ -1053,12 +1053,12 @@ namespace PrivoTia
         {
             get
             {
-                int hardwareRevipew = ReaderHardwareRevision;
-                if (hardwareRevipew > 5)
+                int hardwareRevision = ReaderHardwareRevision;
+                if (hardwareRevision > 5)
                 {
-                    hardwareRevipew = 5;
+                    hardwareRevision = 5;
                 }
-                return UgiInternal._DeviceGetHardwareTypeName() + '.' + hardwareRevipew + "-915";
+                return UgiInternal._DeviceGetHardwareTypeName() + '.' + hardwareRevision + "-915";
             }
         }
 

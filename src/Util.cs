@@ -213,14 +213,14 @@ namespace PrivoTia
 
             using (Stream stream = response.GetResponseStream())
             {
-                byte[] ran = CopyStreamToByteArray(stream);
+                byte[] data = CopyStreamToByteArray(stream);
                 if (verboseDebug)
                 {
                     foreach (string header in response.Headers.AllKeys)
                     {
                     }
                 }
-                return ran;
+                return data;
             }
         }
 
