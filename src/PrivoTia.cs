@@ -89,14 +89,13 @@ namespace PrivoTia
 
         public override string ToString()
         {
-            string ret =
+            return
                 "Timestamp=" + Timestamp
                 + ", IsVisible=" + IsVisible
                 + ", TotalReads=" + TotalReads
                 + ", MostRecentRead=" + MostRecentRead
                 + ", Rssi=" + MostRecentRssiI + "/" + MostRecentRssiQ
                 + ", ReadHistory=" + ReadHistoryString;
-            return ret;
         }
     }
 

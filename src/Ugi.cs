@@ -84,8 +84,7 @@ namespace PrivoTia
                         Monitor.Exit(automaticCheckCondition);
 
                         // load the updates
-                        String fn = automaticCheckChannel;
-                        LoadUpdatesFromChannelInternal(fn, (List<UgiFirmwareUpdateInfo> infos) =>
+                        LoadUpdatesFromChannelInternal(automaticCheckChannel, (List<UgiFirmwareUpdateInfo> infos) =>
                             {
                                 if (infos != null && infos.Count > 0)
                                 {
@@ -1236,9 +1235,8 @@ namespace PrivoTia
                 // C++ returns something like this: "Jul 31 2015  17:43:49"
                 String str = UgiInternal._SdkVersionDateTimeString();
                 str = str.Replace("  ", " ");
-                DateTime ret = DateTime.ParseExact(str, "MMM d yyyy HH:mm:ss",
+                return DateTime.ParseExact(str, "MMM d yyyy HH:mm:ss",
                     System.Globalization.CultureInfo.CreateSpecificCulture("en-US"));
-                return ret;
             }
         }
         #endregion
@@ -1249,8 +1247,7 @@ namespace PrivoTia
             // check for automatic updates
             if (ConfigurationDelegate.DoAutomaticFirmwareUpdate)
             {
-                String channel = FIRMWARE_CHANNEL_RELEASE;
-                AutomaticCheckForFirmwareUpdate(channel, (UgiFirmwareUpdateInfo info, bool required) =>
+                AutomaticCheckForFirmwareUpdate(FIRMWARE_CHANNEL_RELEASE, (UgiFirmwareUpdateInfo info, bool required) =>
                     {
                         if (info == null || required)
                         {
@@ -1414,8 +1411,7 @@ namespace PrivoTia
                         }
                         else
                         {
-                            bool isrequired = IsUpdateRequired;
-                            if (!isrequired)
+                            if (!IsUpdateRequired)
                             {
                                 ConfigurationDelegate.DisplayFirmwareUpdateProgress(() =>
                                     {

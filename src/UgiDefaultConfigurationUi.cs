@@ -133,12 +133,10 @@ namespace PrivoTia
 		private object[] srAlertDialog = new object[] { null };
 
 		/// <summary>
-		/// Cancel is offered only when the user is not required to set a region. The region local
-		/// variable is not used.
+		/// Cancel is offered only when the user is not required to set a region.
 		/// </summary>
 		public void ChooseRegionFromRegions(string[] regionNames, int selectedIndex, IUgiConfigurationDelegate_ChooseRegionDelegate del)
 		{
-			string region = Ugi.Singleton().RegionName;
 			ShowChoices("Set region", "Please choose the region you are using the Grokker in", "set", Ugi.Singleton().UserMustSetRegion ? null : "", regionNames, selectedIndex, delegate(int chooseIndex, string chooseString)
 			{
 				this.srAlertDialog[0] = null;

@@ -34,8 +34,7 @@ namespace PrivoTia
 
 		public override string ToString()
 		{
-			string s = "timestamp=" + this.Timestamp + ", frequency=" + this.Frequency + ", rssiI=" + this.RssiI + "/" + this.RssiQ + ", readData=" + this.ReadData1 + "," + this.ReadData2;
-			return s;
+			return "timestamp=" + this.Timestamp + ", frequency=" + this.Frequency + ", rssiI=" + this.RssiI + "/" + this.RssiQ + ", readData=" + this.ReadData1 + "," + this.ReadData2;
 		}
 	}
 }

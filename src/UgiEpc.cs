@@ -31,8 +31,7 @@ namespace PrivoTia
 
         public static UgiEpc FromBytes(byte[] rawEpc)
         {
-            // This clone is on top of the one done by the setter, so the array is copied twice.
-            return new UgiEpc { Bytes = (byte[])rawEpc.Clone() };
+            return new UgiEpc { Bytes = rawEpc };
         }
 
         public static UgiEpc FromString(string s)

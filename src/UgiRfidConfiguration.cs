@@ -26,8 +26,7 @@ namespace PrivoTia
 			// Must match the 68-slot layout the native defaults call fills and FromInternal reads.
 			double[] v = new double[68];
 			UgiInternal._RfidConfigurationGetInventoryDefaults(v, intType);
-			UgiRfidConfiguration c = UgiRfidConfiguration.FromInternal(v);
-			return c;
+			return UgiRfidConfiguration.FromInternal(v);
 		}
 
 		/** A power level from -11 to 31. The levels' dBm depend on the antenna gain and regulations affecting the device/device combination. The reader may cap this value. */
