@@ -44,7 +44,7 @@ namespace PrivoTia
         private DateTime automaticCheckNextLoad;
         private string automaticCheckChannel;
 
-        private const long TICKS_PER_SECOND = TimeSpan.TicksPerMillisecond * 1000;
+        private const long TICKS_PER_SECOND = TimeSpan.TicksPerSecond;
         private const long DELAY_AFTER_SUCCESSFUL_FIRMWARE_FILE_READ = 24 * 60 * 60;   // seconds
         private const long DELAY_AFTER_ERROR_READING_FIRMWARE_FILE = 5 * 60;           // seconds
         private const long DELAY_BEFORE_REREADING_FIRMWARE_FILE = 10 * 60;              // seconds
