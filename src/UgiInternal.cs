@@ -213,11 +213,10 @@ namespace PrivoTia
         public static extern void _ChangePower(double initialPowerLevel, double minPowerLevel, double maxPowerLevel, InventoryChangePowerCallback callback, Int64 inventoryToken);
 
         /// <summary>
-        /// The return attribute has no effect on a void method. The results come back through ret
-        /// (8 ints) and retDateTime (20 bytes), which the caller must allocate at those sizes.
+        /// The results come back through ret (8 ints) and retDateTime (20 bytes), which the caller
+        /// must allocate at those sizes.
         /// </summary>
         [DllImport("UgiInternal.dll", CallingConvention = CallingConvention.Cdecl, CharSet = CharSet.Ansi)]
-        [return: MarshalAs(UnmanagedType.LPStr)]
         public static extern void _FirmwareCheckCompatibility([MarshalAs(UnmanagedType.LPStr)] string name, [MarshalAs(UnmanagedType.LPStr)] string compatibility, [MarshalAs(UnmanagedType.LPArray, SizeConst = 8)] Int32[] ret, [MarshalAs(UnmanagedType.LPArray, SizeConst = 20)] byte[] retDateTime);
 
         [DllImport("UgiInternal.dll", CallingConvention = CallingConvention.Cdecl)]
