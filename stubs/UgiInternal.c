@@ -51,12 +51,9 @@ static pthread_mutex_t lock = PTHREAD_MUTEX_INITIALIZER;
 /* guards the tags' memory, which tag access changes while the inventory thread reports them */
 static pthread_mutex_t tagsLock = PTHREAD_MUTEX_INITIALIZER;
 
-static PrintfCallback printfCallback;
-static EnableDisableIdleTimeoutCallback idleTimeoutCallback;
 static ConnectionStateCallback connectionStateCallback;
 static volatile int32_t connectionState = NOT_CONNECTED;
 static int32_t samplesPerSecond = 44100, openSamplesPerBit, openSampleRate;
-static int32_t debugFlags[7];
 
 static int32_t firmware[3] = { 2, 4, 0 };
 static int32_t userHasSetRegion = 0, regionIndex = 0;
@@ -99,8 +96,8 @@ static void setConnectionState(int32_t state)
 
 void Init(PrintfCallback p, EnableDisableIdleTimeoutCallback e)
 {
-    printfCallback = p;
-    idleTimeoutCallback = e;
+    (void)p;
+    (void)e;
 }
 
 int32_t _IsAnythingPluggedIntoAudioJack(void) { return 1; }
@@ -121,13 +118,13 @@ void _ByteProtocolGetConfigurationParams(int32_t *params)
     params[1] = openSampleRate;
 }
 
-void _ByteProtocolSetDebug(int32_t b) { debugFlags[0] = b; }
-void _ByteProtocolSetErrorDebug(int32_t b) { debugFlags[1] = b; }
-void _ByteProtocolSetStateDebug(int32_t b) { debugFlags[2] = b; }
-void _PacketProtocolSetDebug(int32_t b) { debugFlags[3] = b; }
-void _CommandSetDebug(int32_t b) { debugFlags[4] = b; }
-void _InventorySetDebug(int32_t b) { debugFlags[5] = b; }
-void _FirmwareSetDebug(int32_t b) { debugFlags[6] = b; }
+void _ByteProtocolSetDebug(int32_t b) { (void)b; }
+void _ByteProtocolSetErrorDebug(int32_t b) { (void)b; }
+void _ByteProtocolSetStateDebug(int32_t b) { (void)b; }
+void _PacketProtocolSetDebug(int32_t b) { (void)b; }
+void _CommandSetDebug(int32_t b) { (void)b; }
+void _InventorySetDebug(int32_t b) { (void)b; }
+void _FirmwareSetDebug(int32_t b) { (void)b; }
 
 static ConnectionConfiguredCallback configuredCallback;
 
